@@ -378,7 +378,7 @@ namespace FirmwareUpdateNotifier
             // Make the regkey change on first boot or when it has not been done yet
             if (firstBoot || (_regTool.GetRegistryValue(WorkaroundDoneKey, WorkaroundDoneValue) != 1))
             {
-                RegistryQuery.SetRegistryValue(WorkaroundKey, WorkaroundValue, 0);
+                _regTool.SetRegistryValue(WorkaroundKey, WorkaroundValue, 0);
                 _regTool.SetRegistryValue(WorkaroundDoneKey, WorkaroundDoneValue, 1);
                 LogMessage("ScreenMagnifier key has been changed to 0 and MagnifierModification key has been written");
             }

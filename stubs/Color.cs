@@ -1,0 +1,21 @@
+// Stand-in for the phone's System.Windows: the Color struct and the namespaces that src/ imports.
+namespace System.Windows.Media
+{
+    public struct Color
+    {
+        public byte A { get; set; }
+        public byte R { get; set; }
+        public byte G { get; set; }
+        public byte B { get; set; }
+
+        public static Color FromArgb(byte a, byte r, byte g, byte b)
+        {
+            return new Color { A = a, R = r, G = g, B = b };
+        }
+    }
+}
+
+namespace System.Windows.Controls { }
+namespace System.Windows.Documents { }
+namespace System.Windows.Ink { }
+namespace System.Windows.Media.Animation { }

@@ -317,11 +317,11 @@ namespace FirmwareUpdateNotifier
 
             if (r.IsMatch(hexColor))
             {
-                byte a1 = Byte.Parse(hexColor.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
-                byte a2 = Byte.Parse(hexColor.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
-                byte a3 = Byte.Parse(hexColor.Substring(5, 2), System.Globalization.NumberStyles.HexNumber);
+                byte red = Byte.Parse(hexColor.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
+                byte green = Byte.Parse(hexColor.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
+                byte blue = Byte.Parse(hexColor.Substring(5, 2), System.Globalization.NumberStyles.HexNumber);
 
-                return System.Windows.Media.Color.FromArgb(255, a1, a2, a3);
+                return System.Windows.Media.Color.FromArgb(255, red, green, blue);
 
             }
             return null;

@@ -22,7 +22,7 @@ namespace FirmwareUpdateNotifier
                                                                {
                                                                    new AkMapping
                                                                        {
-                                                                           AkVersion = new System.Version("8.10.12000.000"),
+                                                                           AkVersion = new Version("8.10.12000.000"),
                                                                            Color = Color.FromArgb(255, 0, 255, 255),
                                                                            // cyan
                                                                            Name = "Cyan", ColorHex = "#00FFFF"
@@ -30,13 +30,13 @@ namespace FirmwareUpdateNotifier
 
                                                                    new AkMapping
                                                                        {
-                                                                           AkVersion = new System.Version("8.10.14000.000"),
+                                                                           AkVersion = new Version("8.10.14000.000"),
                                                                            Color = Color.FromArgb(255, 21, 96, 189), // denim
                                                                            Name = "Denim", ColorHex = "#1560BD"
                                                                        },
                                                                    new AkMapping
                                                                        {
-                                                                           AkVersion = new System.Version("10.0.12000.000"),
+                                                                           AkVersion = new Version("10.0.12000.000"),
                                                                            Color = Color.FromArgb(255, 255, 255, 255), // no color
                                                                            Name = "", ColorHex = "#000000"
                                                                        }

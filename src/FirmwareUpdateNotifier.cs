@@ -22,7 +22,7 @@ namespace FirmwareUpdateNotifier
         /// try.
         /// </summary>
         public event EventHandler<MyArgs> ObaCallBackEvent;
-        private readonly FWUpdateRegistryRT.CRegistryRT _regTool;
+        private readonly CRegistryRT _regTool;
         private string _localizedWelcomeMessage = string.Empty;
         private string _currentSwid = string.Empty;
         private string _lastSeenSwid = string.Empty;
@@ -311,7 +311,7 @@ namespace FirmwareUpdateNotifier
         /// Example: #1560BD gives (255, 21, 96, 189); #FFF or #FF1560BD give null. A null argument
         /// makes Regex.IsMatch throw.
         /// </summary>
-        private System.Nullable<System.Windows.Media.Color> ColorFromHex(string hexColor)
+        private System.Windows.Media.Color? ColorFromHex(string hexColor)
         {
             Regex r = new Regex("^[#][0-9A-Fa-f]{6}$");
 

@@ -18,7 +18,7 @@ namespace FirmwareUpdateNotifier
             _exhandler = new UnhandledExceptionEventHandler(ObaUnhandledExceptionHandler);
             currentDomain.UnhandledException += _exhandler;
             this.ObaFwkActive = false;
-            _regTool = new FWUpdateRegistryRT.CRegistryRT();
+            _regTool = new CRegistryRT();
         }
 
         public static string Version()

@@ -86,7 +86,7 @@ namespace FirmwareUpdateNotifier
         private void UpdateSimStatesFromRegistry()
         {            
             // First time stays true unless the stored flag reads exactly 1.
-            _multiSimFirstTime = !((_regTool.GetRegistryValue(MultiSimIdentifierKey, MultiSimFirstTimeValue) == 1));
+            _multiSimFirstTime = _regTool.GetRegistryValue(MultiSimIdentifierKey, MultiSimFirstTimeValue) != 1;
             _previousSim1Identifier = _regTool.GetRegistryString(MultiSimIdentifierKey, MultiSim1IdentifierValue);
             _previousSim2Identifier = _regTool.GetRegistryString(MultiSimIdentifierKey, MultiSim2IdentifierValue);
             _currentSim1Identifier = _regTool.GetSimIdentifier(0);            
@@ -134,7 +134,7 @@ namespace FirmwareUpdateNotifier
         /// </summary>
         bool ShowDualSimToast()
         {
-            if (_smartDualEnabled == true)
+            if (_smartDualEnabled)
             {
                 // DSDS is triggered in phone when there is SIM-remove/insert
                 if(_previousSim1Identifier != _currentSim1Identifier || _previousSim2Identifier != _currentSim2Identifier) 
@@ -656,7 +656,7 @@ namespace FirmwareUpdateNotifier
         /// </summary>
         static void ObaUnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs args)
         {
-            Exception e = (Exception)(args.ExceptionObject);
+            Exception e = (Exception)args.ExceptionObject;
             LogMessage("Unhandled exception:" + e.Message);
             LogMemory();
         }

@@ -14,19 +14,15 @@ namespace FirmwareUpdateNotifier
         /// </summary>
         public FirmwareUpdateNotifier()
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            _exhandler = new UnhandledExceptionEventHandler(ObaUnhandledExceptionHandler);
-            currentDomain.UnhandledException += _exhandler;
+            _exhandler = ObaUnhandledExceptionHandler;
+            AppDomain.CurrentDomain.UnhandledException += _exhandler;
             this.ObaFwkActive = false;
             _regTool = new CRegistryRT();
         }
 
         public static string Version()
         {
-            var currentAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var assemblyName = currentAssembly.GetName();
-            var version = assemblyName.Version;
-            return version.ToString();
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         public static string Name()
@@ -56,8 +52,7 @@ namespace FirmwareUpdateNotifier
             }
             catch (System.AccessViolationException e)
             {
-                string message = e.ToString();
-                LogMessage("ObaFwkOnBoot: " + message);
+                LogMessage("ObaFwkOnBoot: " + e);
             }
             LogMessage("ObaFwkOnBoot <<<");
         }

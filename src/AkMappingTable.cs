@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Xml.Serialization;
 using FirmwareUpdateNotifierLogger;
 
 namespace FirmwareUpdateNotifier

@@ -1,4 +1,4 @@
-// Stand-in for the phone's System.Windows: the Color struct and the namespaces that src/ imports.
+// Stand-in for the phone's System.Windows: the Color struct that src/ uses.
 namespace System.Windows.Media
 {
     public struct Color
@@ -14,8 +14,3 @@ namespace System.Windows.Media
         }
     }
 }
-
-namespace System.Windows.Controls { }
-namespace System.Windows.Documents { }
-namespace System.Windows.Ink { }
-namespace System.Windows.Media.Animation { }

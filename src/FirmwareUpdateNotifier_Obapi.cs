@@ -50,7 +50,7 @@ namespace FirmwareUpdateNotifier
                 this.ObaFwkActive = true;
                 this.OnBoot(); 
             }
-            catch (System.AccessViolationException e)
+            catch (AccessViolationException e)
             {
                 LogMessage("ObaFwkOnBoot: " + e);
             }
